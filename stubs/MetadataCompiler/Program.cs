@@ -72,12 +72,15 @@ namespace rage
 			var data = new StringBuilder();
 			var names = new StringBuilder();
 			var offsets = new StringBuilder();
+			int offset = 0;
 			foreach (XElement obj in objects)
 			{
 				string name = (string)obj.Attribute("name");
+				string compiled = obj.ToString(SaveOptions.DisableFormatting) + "\n";
 				names.Append(name).Append('\0');
-				offsets.AppendFormat("{0} {1}\n", name, Encoding.UTF8.GetByteCount(data.ToString()));
-				data.Append(obj.ToString(SaveOptions.DisableFormatting)).Append('\n');
+				offsets.AppendFormat("{0} {1}\n", name, offset);
+				data.Append(compiled);
+				offset += Encoding.UTF8.GetByteCount(compiled);
 			}
 
 			Directory.CreateDirectory(Path.GetDirectoryName(outputPath));
