@@ -1,4 +1,4 @@
-// Stand-in for the metadata compiler's library (rage.Compiler, rage.Reflection), which can't be
+// Stand-in for the metadata compiler's library, which can't be
 // had: what Builder calls, and the object definitions' version. Builder loads this assembly from
 // the synced tools folder (Builder.JitPaths); Program.cs beside it is the compiler program.
 using System;

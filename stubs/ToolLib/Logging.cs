@@ -1,4 +1,4 @@
-// Stand-in for the tool library's logging (rage.ToolLib.Logging), which can't be had: only what
+// Stand-in for the tool library's logging, which can't be had: only what
 // src/ and the other stand-ins call. TextLog writes lines; XmlLog writes one XML document.
 using System;
 using System.IO;

@@ -1,4 +1,4 @@
-// Stand-in for the tool library's mail (rage.ToolLib.Mail), which can't be had: sends through
+// Stand-in for the tool library's mail, which can't be had: sends through
 // System.Net.Mail to the host it is given.
 using System.Net.Mail;
 using rage.ToolLib.Logging;

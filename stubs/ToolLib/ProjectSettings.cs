@@ -1,4 +1,4 @@
-// Stand-in for the audio project settings (rage.audProjectSettings), which can't be had: read from
+// Stand-in for the audio project settings, which can't be had: read from
 // a plain XML file, as in stubs/depot/1/audio/ProjectSettings.xml, with what src/ calls.
 using System.Collections.Generic;
 using System.Linq;
