@@ -52,7 +52,8 @@ namespace audioDataBuilder.Tests
 		private static int Run(string depot, out string console, out XDocument log, params string[] options)
 		{
 			string workspace = Directory.CreateTempSubdirectory().FullName;
-			CopyFolder(Path.Combine(Root, "stubs", "depot", "1", "audio"), Path.Combine(workspace, "audio"));
+			Directory.CreateDirectory(Path.Combine(workspace, "audio"));
+			File.Copy(Path.Combine(Root, "stubs", "depot", "1", "audio", "ProjectSettings.xml"), Path.Combine(workspace, "audio", "ProjectSettings.xml"));
 			string temp = Directory.CreateDirectory(Path.Combine(workspace, "temp")).FullName + "/";
 
 			var startInfo = new ProcessStartInfo("dotnet")
