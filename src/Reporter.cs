@@ -52,7 +52,7 @@ namespace audioDataBuilder
 			// never thrown, so reporting can't fail the build.
 			try
 			{
-				MailMessage mailMessage = this.CreateMailMessage();
+				using MailMessage mailMessage = this.CreateMailMessage();
 				XDocument outputDoc = XDocument.Load(this.m_logFilePath);
 				StringBuilder messageTextBuilder = new StringBuilder();
 				// Each Output element holds one pack or metadata result. All failures go into a
@@ -93,7 +93,10 @@ namespace audioDataBuilder
 			{
 				outputStream.Write(waveLogData);
 			}
-			mailMessage.Attachments.Add(new Attachment(filePath, "text/plain"));
+			// The attachment takes its own copy, so the next failed pack on this platform can
+			// reuse the temp file, which is deleted here.
+			mailMessage.Attachments.Add(new Attachment(new MemoryStream(File.ReadAllBytes(filePath)), waveLogFileName, "text/plain"));
+			File.Delete(filePath);
 		}
 
 		private static void ProcessFailedMetadataBuild(string platform, StringBuilder messageTextBuilder, XContainer outputElement)
@@ -126,7 +129,7 @@ namespace audioDataBuilder
 		private static void ProcessFailedWaveBuild(string platform, MailMessage mailMessage, StringBuilder messageTextBuilder, XContainer outputElement)
 		{
 			// The file name depends only on the platform, so several failed packs on one platform
-			// reuse and overwrite the same temp file before it is attached.
+			// attach files of the same name.
 			var waveLogFileName = string.Format("{0}-WaveBuildLog.txt", platform);
 			messageTextBuilder.Append(string.Format("{0} - wave build failed! See the attached file \"{1}\" for the complete log.", platform, waveLogFileName));
 			messageTextBuilder.Append(Environment.NewLine);

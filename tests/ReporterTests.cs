@@ -16,10 +16,12 @@ namespace audioDataBuilder.Tests
 		private class KeptMailSender : IMailSender
 		{
 			public MailMessage Message;
+			public string[] Attachments;
 
 			public void Send(MailMessage message)
 			{
 				this.Message = message;
+				this.Attachments = message.Attachments.Select(a => a.Name + " " + new StreamReader(a.ContentStream).ReadLine()).ToArray();
 			}
 		}
 
@@ -38,6 +40,7 @@ Error: no pending waves</ConsoleOutput>
 			<IncrediBuildOutput>start | PC AMBIENCE | failed</IncrediBuildOutput>
 		</WaveBuild>
 	</Output>
+	<Output platform=""PC"" waves=""failed""><WaveBuild><ConsoleOutput>-PACK MUSIC</ConsoleOutput></WaveBuild></Output>
 	<Output platform=""LINUX"" metadata=""failed"">
 		<MetadataCompilerOutput>
 			<Error context=""[Objects/Dialogue.xml]\[line 3]"">Bad XML</Error>
@@ -55,9 +58,10 @@ Error: no pending waves</ConsoleOutput>
 			Assert.Equal(
 				"PC - wave build failed! See the attached file \"PC-WaveBuildLog.txt\" for the complete log.\n\n" +
 				"Invoking Incredibuild...\nError: no pending waves\n\n| failed" +
+				"PC - wave build failed! See the attached file \"PC-WaveBuildLog.txt\" for the complete log.\n\n-PACK MUSIC" +
 				"LINUX - metadata build failed!\n\n[Objects/Dialogue.xml]\n[line 3]\nBad XML\n\n",
 				message.Body.Replace("\r\n", "\n"));
-			Assert.Equal("PC-WaveBuildLog.txt", message.Attachments.Single().Name);
+			Assert.Equal(new[] { "PC-WaveBuildLog.txt -PACK AMBIENCE", "PC-WaveBuildLog.txt -PACK MUSIC" }, mailSender.Attachments);
 		}
 	}
 }
