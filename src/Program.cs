@@ -203,7 +203,7 @@ namespace audioDataBuilder
 			// overwrite the same log.
 			string logPath = System.IO.Path.GetTempPath() + "AudioDataBuilderLog.xml";
 			using ( FileLogWriter fileLogWriter = new FileLogWriter( logPath ) )
-			using ( XmlLog log2 = new XmlLog( fileLogWriter, new ContextStack(), "AudioDataBuilderLog" ) )
+			using ( XmlLog xmlLog = new XmlLog( fileLogWriter, new ContextStack(), "AudioDataBuilderLog" ) )
 			{
 				string versionString = "Audio Data Builder v" + GetVersion();
 				log.Write( versionString );
@@ -237,7 +237,7 @@ namespace audioDataBuilder
 					AppDomain.CurrentDomain.AssemblyResolve += new ResolveEventHandler( OnAssemblyResolve );
 
 					// Run
-					Builder builder = new Builder( log2,
+					Builder builder = new Builder( xmlLog,
 						assetMgr,
 						projSettings,
 						CreatePerforceConnectionSettings( cmdLineArgs ),
@@ -264,7 +264,7 @@ namespace audioDataBuilder
 				catch ( System.Exception ex )
 				{
 					// The exception goes to the XML log as well so the failure email includes it.
-					log2.Exception( ex );
+					xmlLog.Exception( ex );
 					log.Exception( ex );
 					log.WriteFormatted( "Failed" );
 					returnValue = -1;
