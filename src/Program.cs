@@ -66,17 +66,14 @@ namespace audioDataBuilder
 
 		private static PerforceConnectionSettings CreatePerforceConnectionSettings( ICmdLineArgs cmdLineArgs )
 		{
-			PerforceConnectionSettings perforceConnection =
-				new PerforceConnectionSettings
-					 {
-						Client = cmdLineArgs.PerforceClient,
-						Host = cmdLineArgs.PerforceHost,
-						Username = cmdLineArgs.PerforceUsername,
-						Password = cmdLineArgs.PerforcePassword,
-						DepotRoot = cmdLineArgs.PerforceDepotRoot
-					 };
-
-			return perforceConnection;
+			return new PerforceConnectionSettings
+			{
+				Client = cmdLineArgs.PerforceClient,
+				Host = cmdLineArgs.PerforceHost,
+				Username = cmdLineArgs.PerforceUsername,
+				Password = cmdLineArgs.PerforcePassword,
+				DepotRoot = cmdLineArgs.PerforceDepotRoot
+			};
 		}
 
 		private static void GetLatest( IAssetManager assetMgr, string path, string changelistNumber )
@@ -201,12 +198,11 @@ namespace audioDataBuilder
 
 			// Fixed file name in the temp folder: concurrent runs on one machine share and
 			// overwrite the same log.
-			string logPath = System.IO.Path.GetTempPath() + "AudioDataBuilderLog.xml";
+			string logPath = Path.GetTempPath() + "AudioDataBuilderLog.xml";
 			using ( FileLogWriter fileLogWriter = new FileLogWriter( logPath ) )
 			using ( XmlLog xmlLog = new XmlLog( fileLogWriter, new ContextStack(), "AudioDataBuilderLog" ) )
 			{
-				string versionString = "Audio Data Builder v" + GetVersion();
-				log.Write( versionString );
+				log.Write( "Audio Data Builder v" + GetVersion() );
 				log.Write( string.Empty );
 
 				try
