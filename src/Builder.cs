@@ -347,13 +347,13 @@ namespace audioDataBuilder
 			// it.
 			string tempFilePath = Path.GetTempPath() + "MetadataCompilerOutput.xml";
 			cmdLineOutputAsXmlDocument.Save(tempFilePath);
-			var errorStream = XDocument.Load(tempFilePath);
-			container.Add(errorStream.Root);
+			var compilerOutputDoc = XDocument.Load(tempFilePath);
+			container.Add(compilerOutputDoc.Root);
 
 			// Any Error or Exception element anywhere in the compiler log fails the build,
 			// whatever the exit code.
-			if (errorStream.Descendants("Error").Any()
-				|| errorStream.Descendants("Exception").Any())
+			if (compilerOutputDoc.Descendants("Error").Any()
+				|| compilerOutputDoc.Descendants("Exception").Any())
 			{
 				return false;
 			}
@@ -444,43 +444,43 @@ namespace audioDataBuilder
 
 		private string GetWaveBuildCommandLine(PlatformSetting platformSetting, string changelistNumber, string incrediBuildLogFile, string pack = null)
 		{
-			var _buildCommandLine = new StringBuilder();
-			_buildCommandLine.Append("-ASSETSERVER ");
-			_buildCommandLine.Append(this.m_perforceConnectionSettings.Host);
-			_buildCommandLine.Append(" -ASSETPROJECT ");
-			_buildCommandLine.Append(this.m_perforceConnectionSettings.Client);
-			_buildCommandLine.Append(" -ASSETUSERNAME ");
-			_buildCommandLine.Append(this.m_perforceConnectionSettings.Username);
+			var buildCommandLine = new StringBuilder();
+			buildCommandLine.Append("-ASSETSERVER ");
+			buildCommandLine.Append(this.m_perforceConnectionSettings.Host);
+			buildCommandLine.Append(" -ASSETPROJECT ");
+			buildCommandLine.Append(this.m_perforceConnectionSettings.Client);
+			buildCommandLine.Append(" -ASSETUSERNAME ");
+			buildCommandLine.Append(this.m_perforceConnectionSettings.Username);
 			if (false == string.IsNullOrEmpty(this.m_perforceConnectionSettings.Password))
 			{
-				_buildCommandLine.Append(" -ASSETPASSWORD ");
-				_buildCommandLine.Append(this.m_perforceConnectionSettings.Password);
+				buildCommandLine.Append(" -ASSETPASSWORD ");
+				buildCommandLine.Append(this.m_perforceConnectionSettings.Password);
 			}
-			_buildCommandLine.Append(" -PROJECTSETTINGS ");
-			_buildCommandLine.Append(this.m_assetMgr.GetLocalPath(this.m_projectSettingsPath));
-			_buildCommandLine.Append(" -PLATFORM ");
-			_buildCommandLine.Append(platformSetting.PlatformTag);
-			_buildCommandLine.Append(" -CHANGE ");
-			_buildCommandLine.Append(changelistNumber);
-			_buildCommandLine.Append(" -DEPOTROOT ");
-			_buildCommandLine.Append(this.m_perforceConnectionSettings.DepotRoot);
-			_buildCommandLine.Append(String.Format(" -ADDITIONAL_INCREDIBUILD_ARGS \"/Log={0}\"", incrediBuildLogFile));
-			_buildCommandLine.Append(" -SYNCNUMBER ");
-			_buildCommandLine.Append(this.m_syncChangelistNumber);
+			buildCommandLine.Append(" -PROJECTSETTINGS ");
+			buildCommandLine.Append(this.m_assetMgr.GetLocalPath(this.m_projectSettingsPath));
+			buildCommandLine.Append(" -PLATFORM ");
+			buildCommandLine.Append(platformSetting.PlatformTag);
+			buildCommandLine.Append(" -CHANGE ");
+			buildCommandLine.Append(changelistNumber);
+			buildCommandLine.Append(" -DEPOTROOT ");
+			buildCommandLine.Append(this.m_perforceConnectionSettings.DepotRoot);
+			buildCommandLine.Append(String.Format(" -ADDITIONAL_INCREDIBUILD_ARGS \"/Log={0}\"", incrediBuildLogFile));
+			buildCommandLine.Append(" -SYNCNUMBER ");
+			buildCommandLine.Append(this.m_syncChangelistNumber);
 
 			if (!string.IsNullOrEmpty(pack))
 			{
-				_buildCommandLine.Append(" -PACK ");
-				_buildCommandLine.Append(pack);
+				buildCommandLine.Append(" -PACK ");
+				buildCommandLine.Append(pack);
 			}
 
 			if (!string.IsNullOrEmpty(m_tempPath))
 			{
-				_buildCommandLine.Append(" -TEMPPATH ");
-				_buildCommandLine.Append(this.m_tempPath);
+				buildCommandLine.Append(" -TEMPPATH ");
+				buildCommandLine.Append(this.m_tempPath);
 			}
 
-			return _buildCommandLine.ToString();
+			return buildCommandLine.ToString();
 		}
 
 		private string GetMetadataCompilerCommandLine(string workingPath, audMetadataType metadataType, string runtimeMode)
@@ -532,8 +532,8 @@ namespace audioDataBuilder
 
 			bool allSucceeded = true;
 
-			var BuiltWavePackListPath = System.IO.Path.Combine(this.m_projectSettings.GetCurrentPlatform().BuildInfo, "BuiltWaves", "BuiltWaves_PACK_LIST.xml");
-			var packageListDoc = XDocument.Load(BuiltWavePackListPath);
+			var builtWavePackListPath = System.IO.Path.Combine(this.m_projectSettings.GetCurrentPlatform().BuildInfo, "BuiltWaves", "BuiltWaves_PACK_LIST.xml");
+			var packageListDoc = XDocument.Load(builtWavePackListPath);
 
 			foreach (XElement packageFileElement in packageListDoc.Descendants("PackFile"))
 			{
