@@ -186,10 +186,9 @@ namespace audioDataBuilder
 				var output = new StringBuilder();
 				var error = new StringBuilder();
 
-				DataReceivedEventHandler outputHandler = null;
 				using (var outputWaitHandle = new AutoResetEvent(false))
 				{
-					outputHandler = (sender, e) =>
+					DataReceivedEventHandler outputHandler = (sender, e) =>
 					{
 						if (null == e.Data)
 						{
@@ -200,10 +199,9 @@ namespace audioDataBuilder
 							output.AppendLine(e.Data);
 						}
 					};
-					DataReceivedEventHandler errorHandler = null;
 					using (var errorWaitHandle = new AutoResetEvent(false))
 					{
-						errorHandler = (sender, e) =>
+						DataReceivedEventHandler errorHandler = (sender, e) =>
 						{
 							if (null == e.Data)
 							{
@@ -282,7 +280,6 @@ namespace audioDataBuilder
 
 				IList<string> filesToAddAsList = filesToAdd as IList<string> ?? filesToAdd.ToList();
 
-				XContainer metaOutputContainer = container;
 				if (filesToAddAsList.Any())
 				{
 					this.m_log.Write("Files to add:");
@@ -298,11 +295,11 @@ namespace audioDataBuilder
 
 				// Dev and release are both compiled for each metadata type. The first failure
 				// stops the loop, and the caller reverts the whole changelist.
-				if (false == this.BuildMetadataHelper(workingPath, metaOutputContainer, metadataType, "dev"))
+				if (false == this.BuildMetadataHelper(workingPath, container, metadataType, "dev"))
 				{
 					return false;
 				}
-				if (false == this.BuildMetadataHelper(workingPath, metaOutputContainer, metadataType, "release"))
+				if (false == this.BuildMetadataHelper(workingPath, container, metadataType, "release"))
 				{
 					return false;
 				}
@@ -532,18 +529,18 @@ namespace audioDataBuilder
 
 			bool allSucceeded = true;
 
-			var builtWavePackListPath = System.IO.Path.Combine(this.m_projectSettings.GetCurrentPlatform().BuildInfo, "BuiltWaves", "BuiltWaves_PACK_LIST.xml");
+			var builtWavePackListPath = Path.Combine(this.m_projectSettings.GetCurrentPlatform().BuildInfo, "BuiltWaves", "BuiltWaves_PACK_LIST.xml");
 			var packageListDoc = XDocument.Load(builtWavePackListPath);
 
 			foreach (XElement packageFileElement in packageListDoc.Descendants("PackFile"))
 			{
-				var pathToBuiltWavesXmlFile = System.IO.Path.Combine(this.m_projectSettings.GetCurrentPlatform().BuildInfo, "BuiltWaves", packageFileElement.Value);
+				var pathToBuiltWavesXmlFile = Path.Combine(this.m_projectSettings.GetCurrentPlatform().BuildInfo, "BuiltWaves", packageFileElement.Value);
 				var builtWavePackDoc = XDocument.Load(pathToBuiltWavesXmlFile);
 
 				var packElement = builtWavePackDoc.Descendants("Pack").First();
 				var packName = packElement.Attribute("name").Value;
 
-				var pathToPendingWavesForPackFile = System.IO.Path.Combine(this.m_projectSettings.GetCurrentPlatform().BuildInfo, "PendingWaves", packName + ".xml");
+				var pathToPendingWavesForPackFile = Path.Combine(this.m_projectSettings.GetCurrentPlatform().BuildInfo, "PendingWaves", packName + ".xml");
 
 				// Packs with no pending-waves file have nothing to build and are skipped.
 				if (!File.Exists(pathToPendingWavesForPackFile))
