@@ -382,24 +382,17 @@ namespace audioDataBuilder
 				string devMetaDataPath = this.m_assetMgr.GetLocalPath(this.m_projectSettings.ResolvePath(metadataFile.OutputFile)) + metadataCompiler.Version;
 				if (this.m_assetMgr.ExistsAsAsset(devMetaDataPath))
 				{
-					if (this.m_assetMgr.ExistsAsAsset(devMetaDataPath))
+					if (false == this.m_assetMgr.IsCheckedOut(devMetaDataPath))
 					{
-						if (false == this.m_assetMgr.IsCheckedOut(devMetaDataPath))
+						if (null != cl.CheckoutAsset(devMetaDataPath, true))
 						{
-							if (null != cl.CheckoutAsset(devMetaDataPath, true))
-							{
-								this.m_log.Write("Checked out asset: " + devMetaDataPath);
-							}
-							else
-							{
-								this.m_log.Error("Failed to check out asset: " + devMetaDataPath);
-								return null;
-							}
+							this.m_log.Write("Checked out asset: " + devMetaDataPath);
 						}
-					}
-					else
-					{
-						assetsToAdd.Add(devMetaDataPath);
+						else
+						{
+							this.m_log.Error("Failed to check out asset: " + devMetaDataPath);
+							return null;
+						}
 					}
 				}
 				else
