@@ -146,10 +146,10 @@ namespace audioDataBuilder
 				{
 					string consoleOutput = waveBuildElement.Descendants("ConsoleOutput").First().Value;
 					waveLogDataBuilder.Append(consoleOutput);
-					int indexOfInstallationFailures = consoleOutput.IndexOf("Invoking Incredibuild...");
+					int indexOfIncrediBuildInvocation = consoleOutput.IndexOf("Invoking Incredibuild...");
 					// The excerpt runs from "Invoking Incredibuild..." onward if present,
 					// otherwise the last 500 characters.
-					messageTextBuilder.Append(indexOfInstallationFailures >= 0 ? consoleOutput.Substring(indexOfInstallationFailures) : consoleOutput.Length > 500 ? consoleOutput.Substring(consoleOutput.Length - 500) : consoleOutput);
+					messageTextBuilder.Append(indexOfIncrediBuildInvocation >= 0 ? consoleOutput.Substring(indexOfIncrediBuildInvocation) : consoleOutput.Length > 500 ? consoleOutput.Substring(consoleOutput.Length - 500) : consoleOutput);
 				}
 				if(waveBuildElement.Descendants("IncrediBuildOutput").Count() > 0)
 				{
